@@ -1,0 +1,141 @@
+using System;
+using System.Threading;
+
+using Jp.DrasaRa.Skype.Event;
+using Jp.DrasaRa.Skype.Message;
+
+namespace Jp.DrasaRa.Skype.Core
+{
+    /// <summary>
+    /// Pairs one request with its response and lets a caller block until FireOnResponse signals
+    /// that the reply has arrived.
+    /// </summary>
+    internal class SkypeDialogConcrete : ISkypeDialog
+    {
+        private ulong id;
+        private ISkypeRequest request;
+        private ISkypeResponse response;
+
+        private ManualResetEvent eventhWaitEvent =  new ManualResetEvent(false);
+
+        private bool throwExceptionDisable = false;
+
+        /// <summary>
+        /// This constructor leaves id at zero, so the request is built with ID zero unless ID is
+        /// set afterwards.
+        /// </summary>
+        public SkypeDialogConcrete(string requestCommandString)
+        {
+            this.request = new SkypeRequestConcrete(this.id, requestCommandString, false);
+        }
+
+        public SkypeDialogConcrete(ulong id, string requestCommandString)
+        {
+            this.id = id;
+            this.request = new SkypeRequestConcrete(this.id, requestCommandString, false);
+        }
+
+        /// <summary>
+        /// Response must be assigned before this runs, because Wait and IsError read it as soon as
+        /// the event is set.
+        /// </summary>
+        public void FireOnResponse()
+        {
+
+            // The waiter is released before handlers are queued, so Wait can return while handlers
+            // are still running.
+            this.eventhWaitEvent.Set();
+
+            if (OnResponse != null) 
+            {
+                SkypeDialogEventArgs args = new SkypeDialogEventArgs(this);
+                // BeginInvoke runs handlers on the thread pool without waiting for them; a handler
+                // exception does not reach this caller.
+                OnResponse.BeginInvoke(this, args, null, null);
+            }
+        }
+        public event SkypeController.SkypeDialogEventHandler OnResponse;
+
+        public void Wait()
+        {
+            // Reset after WaitOne makes the dialog reusable, but a second Wait blocks until
+            // FireOnResponse is called again.
+            this.eventhWaitEvent.WaitOne();
+            this.eventhWaitEvent.Reset();
+            CheckThrowException();
+        }
+
+        public bool IsError() 
+        {
+            // Any reply that contains "ERROR" anywhere in its text counts as an error, and a null
+            // Response throws here.
+            if (this.Response.ResponseString.Contains("ERROR"))
+            {
+                return true;
+            }
+            else {
+                return false;
+            }
+ 
+        }
+
+        /// <summary>
+        /// Throws only when the reply is an error and ThrowExceptionDisable is false.
+        /// </summary>
+        public void CheckThrowException()
+        {
+            if (IsError() && this.throwExceptionDisable == false)
+            {
+                throw new Exception();
+            }
+        }
+
+        public bool ThrowExceptionDisable
+        {
+            get
+            {
+                return this.throwExceptionDisable;
+            }
+            set
+            {
+                this.throwExceptionDisable = value;
+            }
+        }
+
+        public ulong ID
+        {
+            get
+            {
+                return this.id;
+            }
+            set
+            {
+                this.id = value;
+            }
+        }
+
+        public ISkypeRequest Request
+        {
+            get
+            {
+                return this.request;
+            }
+            set
+            {
+                this.request = value;
+            }
+        }
+
+        public ISkypeResponse Response
+        {
+            get
+            {
+                return this.response;
+            }
+            set
+            {
+             this.response=value;
+            }
+        }
+    }
+}
