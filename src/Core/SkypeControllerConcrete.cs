@@ -164,9 +164,9 @@ namespace Jp.DrasaRa.Skype.Core
                     }
                     // アドレス(#id) を追加する
                     StringBuilder message = new StringBuilder();
-                    // An ID of 0 marks a command sent without the "#id " prefix, such as the one
-                    // built in SendControlKey. Its reply carries no address, so it is never
-                    // matched to a waiter. Example: ID 26 gives "#1A FOCUS".
+                    // An ID of 0 marks a command sent without the "#id " prefix. Its reply
+                    // carries no address, so it is never matched to a waiter.
+                    // Example: ID 26 gives "#1A FOCUS".
                     if (command.Request.ID != 0)
                     {
                         message.Append("#");
@@ -217,13 +217,13 @@ namespace Jp.DrasaRa.Skype.Core
                             = (COPYDATASTRUCT)Marshal.PtrToStructure(
                                 m.LParam,
                                 typeof(COPYDATASTRUCT));
-                        // cbData counts the terminating zero byte as well, so the decoded string
-                        // ends with a '\0' character. The "#" prefix test and the IndexOf(" ")
-                        // search are not affected by it.
+                        // cbData counts the terminating zero byte as well, so it is trimmed from
+                        // the decoded string before the words are matched.
                         byte[] responseMessage = new byte[cds.cbData];
                         Marshal.Copy(cds.lpData, responseMessage, 0, cds.cbData);
 
-                        string message = System.Text.Encoding.UTF8.GetString(responseMessage);
+                        string message
+                            = System.Text.Encoding.UTF8.GetString(responseMessage).TrimEnd('\0');
 
                         // A non-zero result is set before the handlers run, so the sender gets its
                         // reply value even if a handler throws.
@@ -263,6 +263,7 @@ namespace Jp.DrasaRa.Skype.Core
                             }
 
                         }
+                        return true;
                     }
                     break;
                 default:
@@ -300,11 +301,9 @@ namespace Jp.DrasaRa.Skype.Core
                         m.Result = new IntPtr(0x1);
 
                         FireOnAttach(resultAttachStatus);
+                        return true;
                     }
-                    // true is returned for every message other than WM_COPYDATA, whether or not it
-                    // was the attach message. The caller cannot tell from this value whether the
-                    // message was handled.
-                    return true;
+                    break;
             }
             return false;
         }
@@ -1061,7 +1060,7 @@ namespace Jp.DrasaRa.Skype.Core
             }
 
             // HOOK / BTN_RELEASED
-            SkypeDialogConcrete command = new SkypeDialogConcrete(s);
+            SkypeDialogConcrete command = new SkypeDialogConcrete(++APICounter, s);
             sd = command;
             this.AddCommand(command);
             command.Wait();
