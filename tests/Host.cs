@@ -48,7 +48,10 @@ namespace Jp.DrasaRa.Skype.Tests
             });
             thread.IsBackground = true;
             thread.Start();
-            ready.WaitOne();
+            if (!ready.WaitOne(Limit))
+            {
+                throw new TimeoutException();
+            }
             return anchor;
         }
 
