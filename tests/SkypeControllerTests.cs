@@ -202,16 +202,24 @@ namespace Jp.DrasaRa.Skype.Tests
             Assert.False(SkypeController.IsSkypeInstalled);
             Assert.Throws<Exception>(() => SkypeController.SkypeInstallPath);
 
-            string skype = Path.Combine(Path.GetTempPath(), "Skype");
-            File.Copy("/bin/sleep", skype, true);
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            string skype = Path.Combine(folder, "Skype");
+            Directory.CreateDirectory(folder);
+            File.Copy("/bin/sleep", skype);
             using (Process process = Process.Start(skype, "30"))
             {
-                Host.Until(() => SkypeController.IsSkypeProcessRunning);
-                process.Kill();
-                process.WaitForExit();
+                try
+                {
+                    Host.Until(() => SkypeController.IsSkypeProcessRunning);
+                }
+                finally
+                {
+                    process.Kill();
+                    process.WaitForExit();
+                }
             }
             Assert.False(SkypeController.IsSkypeProcessRunning);
-            File.Delete(skype);
+            Directory.Delete(folder, true);
         }
 
         [Fact]
