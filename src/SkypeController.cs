@@ -443,7 +443,9 @@ namespace Jp.DrasaRa.Skype {
 				// to the UI thread themselves; the null check and the call read the field twice,
 				// so a handler removed in between can race.
 				if (OnConnStatus != null) {
-					OnConnStatus.BeginInvoke(this, new SkypeConnEventArgs(connStatus), null, null);
+					foreach (SkypeConnEventHandler handler in OnConnStatus.GetInvocationList()) {
+						handler.BeginInvoke(this, new SkypeConnEventArgs(connStatus), null, null);
+					}
 				}
 				break;
 
@@ -467,6 +469,9 @@ namespace Jp.DrasaRa.Skype {
 					case SkypeMessage.AWAY:
 						userStatus = UserStatusType.Away;
 						break;
+					case SkypeMessage.NA:
+						userStatus = UserStatusType.NA;
+						break;
 					case SkypeMessage.DND:
 						userStatus = UserStatusType.DND;
 						break;
@@ -478,7 +483,9 @@ namespace Jp.DrasaRa.Skype {
 						break;
 				}
 				if (OnUserStatus != null) {
-					OnUserStatus.BeginInvoke(this, new SkypeUserEventArgs(userStatus), null, null);
+					foreach (SkypeUserEventHandler handler in OnUserStatus.GetInvocationList()) {
+						handler.BeginInvoke(this, new SkypeUserEventArgs(userStatus), null, null);
+					}
 				}
 				break;
 			}
@@ -486,7 +493,9 @@ namespace Jp.DrasaRa.Skype {
 			// Raised for every message, recognized or not, after any specific event has been
 			// queued; because all are asynchronous, handler completion order is not guaranteed.
 			if (OnProtocol != null) {
-				OnProtocol.BeginInvoke(this, EventArgs.Empty,  null, null); 
+				foreach (EventHandler handler in OnProtocol.GetInvocationList()) {
+					handler.BeginInvoke(this, EventArgs.Empty,  null, null); 
+				}
 			}
 		}
 
@@ -495,19 +504,25 @@ namespace Jp.DrasaRa.Skype {
 		/// </summary>
 		protected void FireOnCall(object sender, SkypeCallEventArgs e) {
 			if (OnCall != null) {
-				OnCall.BeginInvoke(sender, e, null, null); 
+				foreach (SkypeCallEventHandler handler in OnCall.GetInvocationList()) {
+					handler.BeginInvoke(sender, e, null, null); 
+				}
 			}
 		}
 
 		protected void FireOnFocus(object sender, SkypeDialogEventArgs e) {
 			if (OnFocus != null) {
-				OnFocus.BeginInvoke(sender, e, null, null); 
+				foreach (SkypeDialogEventHandler handler in OnFocus.GetInvocationList()) {
+					handler.BeginInvoke(sender, e, null, null); 
+				}
 			}
 		}
 
 		protected void FireOnMinimize(object sender, SkypeDialogEventArgs e) {
 			if (OnMinimize != null) {
-				OnMinimize.BeginInvoke(sender, e, null, null); 
+				foreach (SkypeDialogEventHandler handler in OnMinimize.GetInvocationList()) {
+					handler.BeginInvoke(sender, e, null, null); 
+				}
 			}
 		}
 
@@ -547,13 +562,12 @@ namespace Jp.DrasaRa.Skype {
 			get {
 				// Checks only the current user's registry hive; an installation registered for
 				// another user is reported as absent.
-				var key =
+				using (var key =
 					Microsoft.Win32.Registry
 					.CurrentUser
-					.OpenSubKey(@"Software\Skype\Phone", false);
-
-				// The key handle is not disposed here.
-				return (key != null);
+					.OpenSubKey(@"Software\Skype\Phone", false)) {
+					return (key != null);
+				}
 			}
 		}
 
@@ -571,7 +585,9 @@ namespace Jp.DrasaRa.Skype {
 				}
 
 				// Returns null when the key exists but has no SkypePath value.
-				return (string)key.GetValue("SkypePath");
+				string path = (string)key.GetValue("SkypePath");
+				key.Close();
+				return path;
 			}
 		}
 

@@ -17,8 +17,29 @@ namespace Jp.DrasaRa.Skype.Tests
     /// </summary>
     public class SkypeControllerTests
     {
+        /// <summary>
+        /// The client stand-in's window, SKYPE_HWND of stubs/stubs.h.
+        /// </summary>
+        private static readonly IntPtr Client = new IntPtr(0x7FFF5C1E);
+
         [DllImport("user32")]
         private static extern int RegisterWindowMessage(string msg);
+
+        /// <summary>
+        /// Hands the controller a notification from the client, as WM_COPYDATA.
+        /// </summary>
+        private static void Notify(Host host, string text)
+        {
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text + "\0");
+            IntPtr cds = Marshal.AllocHGlobal(3 * IntPtr.Size + bytes.Length);
+            Marshal.WriteIntPtr(cds, IntPtr.Zero);
+            Marshal.WriteInt32(cds, IntPtr.Size, bytes.Length);
+            Marshal.WriteIntPtr(cds, 2 * IntPtr.Size, cds + 3 * IntPtr.Size);
+            Marshal.Copy(bytes, 0, cds + 3 * IntPtr.Size, bytes.Length);
+            Message m = Message.Create(host.Handle, 0x004A, Client, cds);
+            Assert.True(host.Controller.WndProc(ref m));
+            Marshal.FreeHGlobal(cds);
+        }
 
         [Fact]
         public void AttachRaisesOnAttachAndTerminateStopsTheWorker()
@@ -30,6 +51,15 @@ namespace Jp.DrasaRa.Skype.Tests
                 host.Attach();
                 attached.Wait(e => true);
                 Assert.Equal(SkypeController.AttachStatusType.Success, host.Controller.AttachStatus);
+                Host.Until(() => host.Controller.Version.ToString() == "1.2.3");
+
+                // An attach whose client window is gone: the next send fails and throws, and the
+                // worker then discovers the client again.
+                Message lost = Message.Create(host.Handle,
+                    RegisterWindowMessage("SkypeControlAPIAttach"), IntPtr.Zero, IntPtr.Zero);
+                Assert.True(host.Controller.WndProc(ref lost));
+                Assert.Throws<Exception>(() => Host.Within(() => host.Controller.GetSkypeVersion()));
+                Assert.Equal("1.2.3", Host.Within(() => host.Controller.GetSkypeVersion()).ToString());
 
                 Host.Within(() => { host.Controller.Terminate(); host.Controller.Join(); });
             }
@@ -63,6 +93,8 @@ namespace Jp.DrasaRa.Skype.Tests
                 Seen<SkypeDialogEventArgs> minimized = new Seen<SkypeDialogEventArgs>();
                 host.Controller.OnFocus += focused.Add;
                 host.Controller.OnMinimize += minimized.Add;
+                host.Controller.OnFocus += delegate { };
+                host.Controller.OnMinimize += delegate { };
                 host.Attach();
 
                 ISkypeDialog sd = null;
@@ -83,6 +115,7 @@ namespace Jp.DrasaRa.Skype.Tests
             {
                 Seen<SkypeCallEventArgs> calls = new Seen<SkypeCallEventArgs>();
                 host.Controller.OnCall += calls.Add;
+                host.Controller.OnCall += delegate { };
                 host.Attach();
 
                 ISkypeDialog sd = null;
@@ -176,6 +209,9 @@ namespace Jp.DrasaRa.Skype.Tests
                 host.Controller.OnConnStatus += conn.Add;
                 host.Controller.OnUserStatus += user.Add;
                 host.Controller.OnProtocol += protocol.Add;
+                host.Controller.OnConnStatus += delegate { };
+                host.Controller.OnUserStatus += delegate { };
+                host.Controller.OnProtocol += delegate { };
                 host.Attach();
 
                 conn.Wait(e => e.ConnStatus == SkypeController.ConnStatusType.OnLine);
@@ -183,6 +219,9 @@ namespace Jp.DrasaRa.Skype.Tests
                 protocol.Wait(e => true);
                 Assert.Equal(SkypeController.ConnStatusType.OnLine, host.Controller.ConnStatus);
                 Assert.Equal(SkypeController.UserStatusType.OnLine, host.Controller.UserStatus);
+
+                Notify(host, "USERSTATUS NA");
+                user.Wait(e => e.UserStatus == SkypeController.UserStatusType.NA);
             }
         }
 

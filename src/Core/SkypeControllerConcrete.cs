@@ -78,12 +78,18 @@ namespace Jp.DrasaRa.Skype.Core
                     WM_COPYDATA,
                     mainWindowHandle,
                     ref cds);
-            // A result of 0 clears the API handle. After that, every send goes to a Zero handle
-            // until a new Success attach reply supplies a handle again.
+            // A result of 0 clears the API handle. After an attach of Success, the status and the
+            // attach event are reset too, so the worker discovers the client again and a new
+            // Success attach reply supplies a handle again.
             if (result == 0)
             {
                 // Skype が起動していないと思われます
                 skypeAPIWindowHandle = IntPtr.Zero;
+                if (this.attachStatus == AttachStatusType.Success)
+                {
+                    this.attachStatus = AttachStatusType.None;
+                    this.attachWaitEvent.Reset();
+                }
                 // The buffer is freed on both paths, after SendMessage returns, because the
                 // receiver only reads it during that synchronous call.
                 Marshal.FreeHGlobal(cds.lpData);
@@ -130,8 +136,8 @@ namespace Jp.DrasaRa.Skype.Core
             while (this.terminate == false)
             {
                 // Each pass waits up to 100 ms for the attach event; the wait ends early only when
-                // an attach reply of Success or Refused sets it. The event is never reset inside
-                // this loop, so once attached this wait returns at once on every later pass.
+                // an attach reply of Success or Refused sets it. Only a failed send after Success
+                // resets it, so until then this wait returns at once on every later pass.
                 while (this.attachWaitEvent.WaitOne(100, true) == false)
                 {
                     // 定期的にSkype API に接続を試みる
@@ -176,22 +182,26 @@ namespace Jp.DrasaRa.Skype.Core
                     message.Append(command.Request.CommandString);
                     string commandString = message.ToString();
 
-                    // The dialog is registered under the same lock that WndProc takes. A reply
-                    // handled on the window thread therefore finds the entry, because it cannot
-                    // run between the send and the Add.
+                    // The dialog is registered before the send, and the send runs outside the
+                    // lock that WndProc takes, so a reply handled on the window thread finds the
+                    // entry even while the send is still in progress.
                     lock (this.responseCollections)
                     {
-                        // On a failed send the waiter is released with Result false and no
-                        // Response set. Callers that read Response after Wait must allow for that.
-                        if (SendCommand(commandString) == false)
-                        {
-                            command.Request.Result = false;
-                            command.FireOnResponse();
-                        }
-                        else if (command.ID != 0)
+                        if (command.ID != 0)
                         {
                             this.responseCollections.Add(command.ID, command);
                         }
+                    }
+                    // On a failed send the entry is removed and the waiter is released with
+                    // Result false and no Response set, which Wait reports as an error.
+                    if (SendCommand(commandString) == false)
+                    {
+                        lock (this.responseCollections)
+                        {
+                            this.responseCollections.Remove(command.ID);
+                        }
+                        command.Request.Result = false;
+                        command.FireOnResponse();
                     }
                 }
                 // This pause caps sending at about one queued command per 100 ms, even after the
@@ -337,7 +347,7 @@ namespace Jp.DrasaRa.Skype.Core
 
             // #00x FOCUS
             SkypeDialogConcrete result
-                = new SkypeDialogConcrete(++APICounter, "FOCUS");
+                = new SkypeDialogConcrete((ulong)Interlocked.Increment(ref APICounter), "FOCUS");
             sd = result;
             result.OnResponse += new SkypeDialogEventHandler(FireOnFocus);
             this.AddCommand(result);
@@ -393,7 +403,7 @@ namespace Jp.DrasaRa.Skype.Core
 
             // #00x MINIMIZE
             SkypeDialogConcrete result
-                = new SkypeDialogConcrete(++APICounter, "MINIMIZE");
+                = new SkypeDialogConcrete((ulong)Interlocked.Increment(ref APICounter), "MINIMIZE");
 
             sd = result;
             result.OnResponse += new SkypeDialogEventHandler(FireOnMinimize);
@@ -454,7 +464,7 @@ namespace Jp.DrasaRa.Skype.Core
 
             // #00x GET SKYPEVERSION
             SkypeDialogConcrete command
-                = new SkypeDialogConcrete(++APICounter, "GET SKYPEVERSION");
+                = new SkypeDialogConcrete((ulong)Interlocked.Increment(ref APICounter), "GET SKYPEVERSION");
 
             sd = command;
             this.AddCommand(command);
@@ -529,7 +539,7 @@ namespace Jp.DrasaRa.Skype.Core
             // #00x CALL contact
             SkypeDialogConcrete command
                 = new SkypeDialogConcrete(
-                        ++APICounter,
+                        (ulong)Interlocked.Increment(ref APICounter),
                         "CALL " + contact);
 
             sd = command;
@@ -586,7 +596,7 @@ namespace Jp.DrasaRa.Skype.Core
             // #00x SET CALL
             SkypeDialogConcrete command
                 = new SkypeDialogConcrete(
-                        ++APICounter,
+                        (ulong)Interlocked.Increment(ref APICounter),
                         s);
 
             sd = command;
@@ -641,7 +651,7 @@ namespace Jp.DrasaRa.Skype.Core
             // #00x SET CALL
             SkypeDialogConcrete command
                 = new SkypeDialogConcrete(
-                        ++APICounter,
+                        (ulong)Interlocked.Increment(ref APICounter),
                         s);
             sd = command;
             this.AddCommand(command);
@@ -696,7 +706,7 @@ namespace Jp.DrasaRa.Skype.Core
             // #00x GET MUTE
             SkypeDialogConcrete command
                 = new SkypeDialogConcrete(
-                        ++APICounter,
+                        (ulong)Interlocked.Increment(ref APICounter),
                         s);
 
             sd = command;
@@ -766,7 +776,7 @@ namespace Jp.DrasaRa.Skype.Core
             // #00x SET MUTE
             SkypeDialogConcrete command
                 = new SkypeDialogConcrete(
-                        ++APICounter,
+                        (ulong)Interlocked.Increment(ref APICounter),
                         s.ToString());
 
             sd = command;
@@ -823,7 +833,7 @@ namespace Jp.DrasaRa.Skype.Core
             // #00x SET HOLD
             SkypeDialogConcrete command
                 = new SkypeDialogConcrete(
-                        ++APICounter,
+                        (ulong)Interlocked.Increment(ref APICounter),
                         s);
             sd = command;
             this.AddCommand(command);
@@ -879,7 +889,7 @@ namespace Jp.DrasaRa.Skype.Core
             // #00x SET CALL ID
             SkypeDialogConcrete command
                 = new SkypeDialogConcrete(
-                        ++APICounter,
+                        (ulong)Interlocked.Increment(ref APICounter),
                         s);
 
             sd = command;
@@ -935,7 +945,7 @@ namespace Jp.DrasaRa.Skype.Core
             // #00x SEND DTMF
             SkypeDialogConcrete command
                 = new SkypeDialogConcrete(
-                        ++APICounter,
+                        (ulong)Interlocked.Increment(ref APICounter),
                         s);
             sd = command;
             this.AddCommand(command);
@@ -993,7 +1003,7 @@ namespace Jp.DrasaRa.Skype.Core
             // #00x SEND Key
             SkypeDialogConcrete command
                 = new SkypeDialogConcrete(
-                        ++APICounter,
+                        (ulong)Interlocked.Increment(ref APICounter),
                         s);
             sd = command;
             this.AddCommand(command);
@@ -1060,7 +1070,7 @@ namespace Jp.DrasaRa.Skype.Core
             }
 
             // HOOK / BTN_RELEASED
-            SkypeDialogConcrete command = new SkypeDialogConcrete(++APICounter, s);
+            SkypeDialogConcrete command = new SkypeDialogConcrete((ulong)Interlocked.Increment(ref APICounter), s);
             sd = command;
             this.AddCommand(command);
             command.Wait();
@@ -1118,7 +1128,7 @@ namespace Jp.DrasaRa.Skype.Core
             // #00x PROTOCOL version
             SkypeDialogConcrete command
                 = new SkypeDialogConcrete(
-                        ++APICounter,
+                        (ulong)Interlocked.Increment(ref APICounter),
                         s);
             sd = command;
             this.AddCommand(command);
@@ -1209,10 +1219,11 @@ namespace Jp.DrasaRa.Skype.Core
         Thread thread;
 
         /// <summary>
-        /// The counter is pre-incremented before use, so the first ID is 1. ID 0 stays reserved for
-        /// commands sent without an address.
+        /// The counter is incremented atomically before use, so the first ID is 1 and callers on
+        /// different threads never share one. ID 0 stays reserved for commands sent without an
+        /// address.
         /// </summary>
-        static ulong APICounter;
+        static long APICounter;
 
         #endregion
 

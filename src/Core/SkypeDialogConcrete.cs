@@ -36,8 +36,8 @@ namespace Jp.DrasaRa.Skype.Core
         }
 
         /// <summary>
-        /// Response must be assigned before this runs, because Wait and IsError read it as soon as
-        /// the event is set.
+        /// A reply's Response must be assigned before this runs, because Wait and IsError read it
+        /// as soon as the event is set; after a failed send it stays null.
         /// </summary>
         public void FireOnResponse()
         {
@@ -67,9 +67,9 @@ namespace Jp.DrasaRa.Skype.Core
 
         public bool IsError() 
         {
-            // Any reply that contains "ERROR" anywhere in its text counts as an error, and a null
-            // Response throws here.
-            if (this.Response.ResponseString.Contains("ERROR"))
+            // A reply whose first word after the "#id " address is ERROR counts as an error, and so
+            // does a null Response, which a failed send leaves.
+            if (this.Response == null || this.Response.ResponseString.Split(' ')[1] == "ERROR")
             {
                 return true;
             }

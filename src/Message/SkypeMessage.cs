@@ -36,6 +36,7 @@ namespace Jp.DrasaRa.Skype.Message
         public const string UNKNOWN = "UNKNOWN";
         public const string SKYPEME = "SKYPEME";
         public const string AWAY = "AWAY";
+        public const string NA = "NA";
         public const string DND = "DND";
         public const string INVISIBLE = "INVISIBLE";
     }
