@@ -367,7 +367,7 @@ namespace Jp.DrasaRa.Skype {
 				// unchanged and fall through to OnProtocol.
 				if (csArray[2].Equals(SkypeMessage.STATUS)) {
 					switch (csArray[3]) {
-						case SkypeMessage.UNPALCED:
+						case SkypeMessage.UNPLACED:
 							csType = CallStatusType.UnPlaced;
 							break;
 						case SkypeMessage.ROUTING:

@@ -10,7 +10,7 @@ namespace Jp.DrasaRa.Skype.Core
 
     internal class SkypeControllerConcrete : SkypeController
     {
-        #region Programing Interface Method
+        #region Programming Interface Method
 
         internal SkypeControllerConcrete(IntPtr hWnd)
             : base()
@@ -21,7 +21,7 @@ namespace Jp.DrasaRa.Skype.Core
             mainWindowHandle = hWnd;
             // Both message numbers are registered by name. The same string yields the same number
             // in every process, and this is how the client and this component agree on them.
-            skypeControllAPIAttach
+            skypeControlAPIAttach
                 = SkypeControllerConcrete.RegisterWindowMessage("SkypeControlAPIAttach");
             skypeControlAPIDiscover
                 = SkypeControllerConcrete.RegisterWindowMessage("SkypeControlAPIDiscover");
@@ -279,7 +279,7 @@ namespace Jp.DrasaRa.Skype.Core
                 default:
                     // The attach message number comes from RegisterWindowMessage, so it is not a
                     // constant and cannot be a case label.
-                    if (m.Msg == this.skypeControllAPIAttach)
+                    if (m.Msg == this.skypeControlAPIAttach)
                     {
                         AttachStatusType resultAttachStatus
                             = (AttachStatusType)((int)m.LParam);
@@ -1166,7 +1166,7 @@ namespace Jp.DrasaRa.Skype.Core
 
         #endregion
 
-        #region Contoller Public define.
+        #region Controller Public define.
         public const int WM_COPYDATA = 0x004A;
         #endregion
 
@@ -1210,7 +1210,7 @@ namespace Jp.DrasaRa.Skype.Core
         Dictionary<ulong, SkypeDialogConcrete> responseCollections
             = new Dictionary<ulong, SkypeDialogConcrete>();
 
-        int skypeControllAPIAttach = 0;
+        int skypeControlAPIAttach = 0;
 
         int skypeControlAPIDiscover = 0;
 

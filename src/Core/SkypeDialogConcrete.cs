@@ -16,7 +16,7 @@ namespace Jp.DrasaRa.Skype.Core
         private ISkypeRequest request;
         private ISkypeResponse response;
 
-        private ManualResetEvent eventhWaitEvent =  new ManualResetEvent(false);
+        private ManualResetEvent responseWaitEvent =  new ManualResetEvent(false);
 
         private bool throwExceptionDisable = false;
 
@@ -44,7 +44,7 @@ namespace Jp.DrasaRa.Skype.Core
 
             // The waiter is released before handlers are queued, so Wait can return while handlers
             // are still running.
-            this.eventhWaitEvent.Set();
+            this.responseWaitEvent.Set();
 
             if (OnResponse != null) 
             {
@@ -60,8 +60,8 @@ namespace Jp.DrasaRa.Skype.Core
         {
             // Reset after WaitOne makes the dialog reusable, but a second Wait blocks until
             // FireOnResponse is called again.
-            this.eventhWaitEvent.WaitOne();
-            this.eventhWaitEvent.Reset();
+            this.responseWaitEvent.WaitOne();
+            this.responseWaitEvent.Reset();
             CheckThrowException();
         }
 

@@ -9,10 +9,7 @@ namespace Jp.DrasaRa.Skype.Message
         public const string CALL = "CALL";
         public const string STATUS = "STATUS";
 
-        /// <summary>
-        /// The word for CallStatusType.UnPlaced.
-        /// </summary>
-        public const string UNPALCED = "UNPLACED";
+        public const string UNPLACED = "UNPLACED";
         public const string ROUTING = "ROUTING";
         public const string EARLYMEDIA = "EARLYMEDIA";
         public const string FAILED = "FAILED";
