@@ -31,7 +31,7 @@ namespace Jp.DrasaRa.Skype.Core
             focusMethod = new SkypeProcedure(Focus);
             this.minimizeMethod = new SkypeProcedure(Minimize);
             this.getSkypeVersion = new SkypeFunctionForSkypeVersion(GetSkypeVersion);
-            this.callMethod = new SkypeProcedure2(Call);
+            this.callMethod = new SkypeProcedureForString(Call);
             this.pickupMethod = new SkypeProcedure(Pickup);
             this.hangupMethod = new SkypeProcedure(Hangup);
             this.getMute = new SkypeFunctionForBool(GetMute);
@@ -41,7 +41,7 @@ namespace Jp.DrasaRa.Skype.Core
             this.sendDTMF = new SkypeProcedureForChar(SendDTMF);
             this.sendKey = new SkypeProcedureForChar(SendKey);
             this.sendControlKey = new SkypeProcedureForKeyCode(SendControlKey);
-            this.setProtocol = new SkypeProcedure2(SetProtocol);
+            this.setProtocol = new SkypeProcedureForString(SetProtocol);
 
             // The worker thread is created here but started only by Start().
             this.thread = new Thread(new ThreadStart(Run));
@@ -1236,7 +1236,7 @@ namespace Jp.DrasaRa.Skype.Core
 
         delegate void SkypeProcedureForKeyCode(out ISkypeDialog sd, KeyCodeType data);
 
-        delegate void SkypeProcedure2(out ISkypeDialog sd, string contact);
+        delegate void SkypeProcedureForString(out ISkypeDialog sd, string data);
 
         SkypeProcedure focusMethod;
 
@@ -1246,7 +1246,7 @@ namespace Jp.DrasaRa.Skype.Core
 
         SkypeFunctionForSkypeVersion getSkypeVersion;
 
-        SkypeProcedure2 callMethod;
+        SkypeProcedureForString callMethod;
 
         SkypeProcedure pickupMethod;
 
@@ -1267,7 +1267,7 @@ namespace Jp.DrasaRa.Skype.Core
 
         SkypeProcedureForKeyCode sendControlKey;
 
-        SkypeProcedure2 setProtocol;
+        SkypeProcedureForString setProtocol;
         #endregion
 
         #region Local method
