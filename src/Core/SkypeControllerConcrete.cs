@@ -147,8 +147,7 @@ namespace Jp.DrasaRa.Skype.Core
                         // 0xffff is the broadcast target for SendMessage, so the discover request
                         // reaches every top-level window. A reply arrives later through WndProc as
                         // the attach message.
-                        IntPtr result = new IntPtr(0xffff);
-                        SendMessage(result, this.skypeControlAPIDiscover, mainWindowHandle, IntPtr.Zero);
+                        SendMessage(new IntPtr(0xffff), this.skypeControlAPIDiscover, mainWindowHandle, IntPtr.Zero);
                     }
 
                     // Without this check a terminate request would go unnoticed until attach
@@ -258,18 +257,18 @@ namespace Jp.DrasaRa.Skype.Core
                                 // The dictionary indexer throws KeyNotFoundException for an
                                 // address that was never stored, for example one whose send
                                 // failed, or one that already got its reply.
-                                SkypeDialogConcrete result
+                                SkypeDialogConcrete command
                                     = this.responseCollections[address];
                                 this.responseCollections.Remove(address);
 
                                 // The full message, with its "#id " prefix, becomes the response
                                 // string, and the version and mute parsers depend on that.
-                                result.Response
+                                command.Response
                                     = new SkypeResponseConcrete(
                                         address,
                                         message,
                                         true);
-                                result.FireOnResponse();
+                                command.FireOnResponse();
                             }
 
                         }
@@ -346,29 +345,29 @@ namespace Jp.DrasaRa.Skype.Core
             }
 
             // #00x FOCUS
-            SkypeDialogConcrete result
+            SkypeDialogConcrete command
                 = new SkypeDialogConcrete((ulong)Interlocked.Increment(ref APICounter), "FOCUS");
-            sd = result;
-            result.OnResponse += new SkypeDialogEventHandler(FireOnFocus);
-            this.AddCommand(result);
+            sd = command;
+            command.OnResponse += new SkypeDialogEventHandler(FireOnFocus);
+            this.AddCommand(command);
             // Wait blocks the caller until the worker reports a failed send or WndProc delivers
             // the matching reply. If WndProc runs on the thread that calls this, it can never
             // deliver the reply.
-            result.Wait();
+            command.Wait();
         }
 
         public override void Focus()
         {
-            ISkypeDialog result;
-            this.Focus(out result);
+            ISkypeDialog sd;
+            this.Focus(out sd);
         }
 
         public override IAsyncResult BeginFocus(
             AsyncCallback callback,
             object state)
         {
-            ISkypeDialog result;
-            return this.BeginFocus(out result, callback, state);
+            ISkypeDialog sd;
+            return this.BeginFocus(out sd, callback, state);
         }
 
         public override IAsyncResult BeginFocus(
@@ -402,13 +401,13 @@ namespace Jp.DrasaRa.Skype.Core
             }
 
             // #00x MINIMIZE
-            SkypeDialogConcrete result
+            SkypeDialogConcrete command
                 = new SkypeDialogConcrete((ulong)Interlocked.Increment(ref APICounter), "MINIMIZE");
 
-            sd = result;
-            result.OnResponse += new SkypeDialogEventHandler(FireOnMinimize);
-            this.AddCommand(result);
-            result.Wait();
+            sd = command;
+            command.OnResponse += new SkypeDialogEventHandler(FireOnMinimize);
+            this.AddCommand(command);
+            command.Wait();
         }
 
         public override void Minimize()
@@ -701,13 +700,11 @@ namespace Jp.DrasaRa.Skype.Core
                 throw new Exception();
             }
 
-            string s = "GET MUTE";
-
             // #00x GET MUTE
             SkypeDialogConcrete command
                 = new SkypeDialogConcrete(
                         (ulong)Interlocked.Increment(ref APICounter),
-                        s);
+                        "GET MUTE");
 
             sd = command;
             this.AddCommand(command);
